@@ -47,6 +47,7 @@ internal sealed class Session : IDisposable
         Lobby.Setting("LVR_AUDIO_ENDPOINTS", endpoints);
         Lobby.Setting("LVR_AUDIO_DEFAULT", defaultId);
         Lobby.Setting("LVR_AUDIO_COMMUNICATIONS", communicationsId);
+        Lobby.Setting("LVR_AUDIO_SESSIONLESS", null);
     }
 
     internal void Run(double seconds) => Lobby.Run(TimeSpan.FromSeconds(seconds));

@@ -4,16 +4,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using LethalVoiceRouter.Audio;
+using LethalVoiceRouter.Example;
 using Xunit;
 
 namespace LethalVoiceRouter.Tests;
 
 /// <summary>
-/// The Core Audio layer over the Windows audio stand-in (stubs/WindowsAudio). The stand-in reads
-/// its settings from the native environment, which these tests change process-wide, so they run
-/// in one collection.
+/// The Core Audio layer over the Windows audio stand-in (stubs/WindowsAudio).
 /// </summary>
-[Collection("WindowsAudio")]
 public sealed class WindowsAudioTests
 {
     private const int NotFound = unchecked((int)0x80070490);
@@ -67,7 +65,7 @@ public sealed class WindowsAudioTests
         // An endpoint that leaves the list invalidates the stream opened on it.
         using var output = new WasapiOutput("communications", 48000, 50);
         output.Write(new float[200], 100);
-        SetEnv("LVR_AUDIO_ENDPOINTS", "other=Other");
+        Lobby.Setting("LVR_AUDIO_ENDPOINTS", "other=Other");
         var removed = Assert.Throws<COMException>(() => output.AvailableFrames);
         Assert.Equal(unchecked((int)0x88890004), removed.HResult);
         Assert.Contains("0x88890004", AudioError.Describe(removed));
@@ -84,7 +82,7 @@ public sealed class WindowsAudioTests
         Assert.Equal("Casque 🎧", AudioDevices.Resolve("default").Name);
         Assert.Equal("a", AudioDevices.Resolve("communications").Id);
         Assert.Equal("c", AudioDevices.Resolve("c").Id);
-        SetEnv("LVR_AUDIO_ENDPOINTS", null);
+        Lobby.Setting("LVR_AUDIO_ENDPOINTS", null);
         Assert.Empty(AudioDevices.List());
     }
 
@@ -109,42 +107,29 @@ public sealed class WindowsAudioTests
         using (var other = new WindowsProcessAudioPolicy(4243))
         {
             Assert.Null(other.GetEndpoint(1));
-            SetEnv("LVR_AUDIO_SESSIONLESS", "1");
+            Lobby.Setting("LVR_AUDIO_SESSIONLESS", "1");
             Assert.Throws<InvalidOperationException>(() => other.GetEndpoint(1));
             Assert.Equal(unchecked((int)0x80070057), Assert.Throws<COMException>(() => other.SetEndpoint(1, "spk")).HResult);
         }
     }
 
     /// <summary>
-    /// Points the stand-in at a fresh folder and endpoint list. The variables go to the native
-    /// environment, where the stand-in reads them; .NET's own copy is not seen by native code.
+    /// Points the stand-in at a fresh folder and endpoint list.
     /// </summary>
     private static string Setup(string endpoints, string? defaultId, string? communicationsId)
     {
         string dir = Path.Combine(Path.GetTempPath(), "lvr-audio-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        SetEnv("LVR_AUDIO_DIR", dir);
-        SetEnv("LVR_AUDIO_ENDPOINTS", endpoints);
-        SetEnv("LVR_AUDIO_DEFAULT", defaultId);
-        SetEnv("LVR_AUDIO_COMMUNICATIONS", communicationsId);
-        SetEnv("LVR_AUDIO_SESSIONLESS", null);
+        Lobby.Setting("LVR_AUDIO_DIR", dir);
+        Lobby.Setting("LVR_AUDIO_ENDPOINTS", endpoints);
+        Lobby.Setting("LVR_AUDIO_DEFAULT", defaultId);
+        Lobby.Setting("LVR_AUDIO_COMMUNICATIONS", communicationsId);
+        Lobby.Setting("LVR_AUDIO_SESSIONLESS", null);
         return dir;
-    }
-
-    private static void SetEnv(string name, string? value)
-    {
-        Environment.SetEnvironmentVariable(name, value);
-        Assert.Equal(0, value == null ? unsetenv(name) : setenv(name, value, 1));
     }
 
     private static float[] Ramp(int frames, int start) =>
         Enumerable.Range(start, frames * 2).Select(index => (index % 2 == 0 ? 1 : -1) * index / 100000f).ToArray();
 
     private static float[] ReadFloats(string path) => MemoryMarshal.Cast<byte, float>(File.ReadAllBytes(path)).ToArray();
-
-    [DllImport("libc", ExactSpelling = true)]
-    private static extern int setenv([MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value, int overwrite);
-
-    [DllImport("libc", ExactSpelling = true)]
-    private static extern int unsetenv([MarshalAs(UnmanagedType.LPUTF8Str)] string name);
 }

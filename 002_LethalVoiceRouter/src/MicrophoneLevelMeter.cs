@@ -283,6 +283,7 @@ internal sealed class MicrophoneLevelMeter : IMicrophoneSubscriber, IDisposable
 
     private void StopPreview(bool endDevice = true, bool resetAttempt = true)
     {
+        var hadPreview = previewClip != null;
         if (previewClip != null && endDevice)
         {
             try
@@ -306,6 +307,8 @@ internal sealed class MicrophoneLevelMeter : IMicrophoneSubscriber, IDisposable
             previewAttempted = false;
             previewFailed = false;
         }
+        // Only a preview's own level is dropped; a capture feeding the meter keeps its samples.
+        if (!hadPreview) return;
         Volatile.Write(ref targetLevel, 0);
         Interlocked.Exchange(ref lastSampleAt, 0L);
     }

@@ -448,7 +448,7 @@ sealed class VoiceRouterMenuView : IDisposable
             // device name shown beside it at x 180.
             var deviceClickArea = choice.Id == "default";
             var label = (deviceClickArea || choice.Id == "game") ? T(labels.GetLabel(choice.Id))
-                : runtime.Devices.All(device => device.Id != choice.Id) ? T("Disconnected device") : DeviceLabel(labels.GetLabel(choice.Id), $"Output device {index}");
+                : runtime.Devices.All(device => device.Id != choice.Id) ? T("Disconnected device") : DeviceLabel(labels.GetLabel(choice.Id), F($"Output device {index}"));
             var text = Text(row, "DeviceName", label, 40, 1, deviceClickArea ? 136 : 285, 29, 14, Color.white, TextAlignmentOptions.MidlineLeft, false);
             text.enableAutoSizing = true;
             text.fontSizeMin = 10;
@@ -557,7 +557,7 @@ sealed class VoiceRouterMenuView : IDisposable
             var row = Rect(microphoneContent, "Microphone_" + index, 0, index * 34, 649, 31);
             var image = Fill(row, Color.white);
             var label = choice.Id == "__lvr_game_setting__" ? T(choice.Label) : runtime.MicrophoneDevices.All(name => name != choice.Id)
-                ? T("Disconnected microphone") : DeviceLabel(choice.Label, $"Input device {index}");
+                ? T("Disconnected microphone") : DeviceLabel(choice.Label, F($"Input device {index}"));
             var text = Text(row, "DeviceName", label, 40, 1, 600, 29, 14, Color.white, TextAlignmentOptions.MidlineLeft, false);
             text.enableAutoSizing = true;
             text.fontSizeMin = 10;

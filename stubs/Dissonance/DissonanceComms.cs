@@ -73,6 +73,5 @@ public sealed class DissonanceComms : MonoBehaviour
 
 public sealed class VoicePlayerState
 {
-    public string? Name { get; set; }
     public IVoicePlayback? Playback { get; set; }
 }
