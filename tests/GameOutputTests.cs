@@ -16,6 +16,17 @@ public sealed class GameOutputTests
         return [policy.GetEndpoint(0), policy.GetEndpoint(1)];
     }
 
+    /// <summary>
+    /// Points the Windows audio stand-in at a fresh folder and gives a backup path in it.
+    /// </summary>
+    private static string Backup()
+    {
+        string folder = Directory.CreateTempSubdirectory("lvr-test-").FullName;
+        Session.Audio($"{Lobby.SpeakersId}=Speakers;{Lobby.HeadsetId}=Headset", Lobby.SpeakersId, Lobby.HeadsetId);
+        Lobby.Setting("LVR_AUDIO_DIR", folder);
+        return Path.Combine(folder, "backup");
+    }
+
     [Fact]
     public void GameOutputIsRoutedAndTheOriginalComesBackForGameAndOnQuit()
     {
@@ -40,9 +51,7 @@ public sealed class GameOutputTests
     [Fact]
     public void BackupLeftByAKilledRunIsRestoredOnTheNextStart()
     {
-        string folder = Directory.CreateTempSubdirectory("lvr-test-").FullName, backup = Path.Combine(folder, "backup");
-        Session.Audio($"{Lobby.SpeakersId}=Speakers;{Lobby.HeadsetId}=Headset", Lobby.SpeakersId, Lobby.HeadsetId);
-        Lobby.Setting("LVR_AUDIO_DIR", folder);
+        string backup = Backup();
         using (var policy = new WindowsProcessAudioPolicy(7001)) policy.SetEndpoint(1, Lobby.SpeakersId);
         // The first run routes the game and is killed before it can restore.
         new GameOutputController(7001, backup).Configure(Lobby.HeadsetId);
@@ -60,9 +69,7 @@ public sealed class GameOutputTests
     [Fact]
     public void FailuresAreRetriedAndAnInvalidBackupIsNeverHalfRestored()
     {
-        string folder = Directory.CreateTempSubdirectory("lvr-test-").FullName, backup = Path.Combine(folder, "backup");
-        Session.Audio($"{Lobby.SpeakersId}=Speakers;{Lobby.HeadsetId}=Headset", Lobby.SpeakersId, Lobby.HeadsetId);
-        Lobby.Setting("LVR_AUDIO_DIR", folder);
+        string backup = Backup();
         // Without an audio session yet the policy can't be read; the controller tries again.
         Lobby.Setting("LVR_AUDIO_SESSIONLESS", "1");
         var controller = new GameOutputController(7002, backup);
