@@ -77,19 +77,24 @@ internal sealed class Session : IDisposable
     }
 
     /// <summary>
-    /// Amplitude of one frequency in the left channel of the newest quarter second of stereo samples.
+    /// Amplitude of one frequency in the left channel: the largest over the newest half second's
+    /// 50 ms blocks, as the voice output may skip a few frames where a block gets cut.
     /// </summary>
     internal static double Tone(float[] stereo, double hertz)
     {
-        int frames = Math.Min(stereo.Length / 2, 12000);
-        double real = 0, imaginary = 0;
-        for (int frame = 0; frame < frames; frame++)
+        double best = 0;
+        for (int start = stereo.Length - 4800; start >= 0 && start >= stereo.Length - 48000; start -= 4800)
         {
-            double phase = 2 * Math.PI * hertz * frame / 48000, sample = stereo[stereo.Length - 2 * (frames - frame)];
-            real += sample * Math.Cos(phase);
-            imaginary += sample * Math.Sin(phase);
+            double real = 0, imaginary = 0;
+            for (int frame = 0; frame < 2400; frame++)
+            {
+                double phase = 2 * Math.PI * hertz * frame / 48000, sample = stereo[start + 2 * frame];
+                real += sample * Math.Cos(phase);
+                imaginary += sample * Math.Sin(phase);
+            }
+            best = Math.Max(best, 2 * Math.Sqrt(real * real + imaginary * imaginary) / 2400);
         }
-        return frames == 0 ? 0 : 2 * Math.Sqrt(real * real + imaginary * imaginary) / frames;
+        return best;
     }
 
     internal static float Peak(float[]? samples) => samples == null || samples.Length == 0 ? 0 : samples.Max(Math.Abs);

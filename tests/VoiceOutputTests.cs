@@ -18,8 +18,8 @@ public sealed class VoiceOutputTests
         session.RunUntil(() => session.Runtime.OutputReady);
         session.Run(1.2);
         var played = session.Played(Lobby.SpeakersId);
-        Assert.True(Session.Tone(played, 440) > 0.1);
-        Assert.InRange(Session.Tone(played, 660) / Session.Tone(played, 440), 0.8, 1.25);
+        Assert.InRange(Session.Tone(played, 440), 0.24, 0.26);
+        Assert.InRange(Session.Tone(played, 660), 0.24, 0.26);
         Assert.All(session.Lobby.Remote, playback => Assert.Equal(0f, Session.Peak(playback.AudioSource.LastOutput)));
         // The local player's own voice is never routed.
         Assert.Equal(2, VoiceRouterRuntime.Router.SourceCount);
@@ -28,7 +28,8 @@ public sealed class VoiceOutputTests
         session.Lobby.Mixer.SetFloat("PlayerVolume1", -6.0206f);
         session.Run(1.2);
         played = session.Played(Lobby.SpeakersId);
-        Assert.InRange(Session.Tone(played, 660) / Session.Tone(played, 440), 1.6, 2.5);
+        Assert.InRange(Session.Tone(played, 440), 0.12, 0.13);
+        Assert.InRange(Session.Tone(played, 660), 0.24, 0.26);
 
         session.Entry<float>("Output", "VoiceVolume").Value = 0f;
         session.Run(0.5);
