@@ -42,7 +42,7 @@ internal sealed class Session : IDisposable
     internal ConfigFile Config { get; }
     internal VoiceRouterRuntime Runtime { get; }
 
-    internal static void Audio(string endpoints, string defaultId, string communicationsId)
+    internal static void Audio(string endpoints, string? defaultId, string? communicationsId)
     {
         Lobby.Setting("LVR_AUDIO_ENDPOINTS", endpoints);
         Lobby.Setting("LVR_AUDIO_DEFAULT", defaultId);

@@ -121,10 +121,7 @@ public sealed class WindowsAudioTests
         string dir = Path.Combine(Path.GetTempPath(), "lvr-audio-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Lobby.Setting("LVR_AUDIO_DIR", dir);
-        Lobby.Setting("LVR_AUDIO_ENDPOINTS", endpoints);
-        Lobby.Setting("LVR_AUDIO_DEFAULT", defaultId);
-        Lobby.Setting("LVR_AUDIO_COMMUNICATIONS", communicationsId);
-        Lobby.Setting("LVR_AUDIO_SESSIONLESS", null);
+        Session.Audio(endpoints, defaultId, communicationsId);
         return dir;
     }
 
