@@ -99,8 +99,8 @@ public sealed class WindowsProcessAudioPolicy : IProcessAudioPolicy, IDisposable
     {
         ValidateRole(role);
         // A blank id becomes a null string handle, which clears the override for the role.
-        string? lpDeviceId = string.IsNullOrWhiteSpace(endpointId) ? null : DevicePrefix + endpointId + RenderSuffix;
-        using var device = new WindowsString(lpDeviceId);
+        string? devicePath = string.IsNullOrWhiteSpace(endpointId) ? null : DevicePrefix + endpointId + RenderSuffix;
+        using var device = new WindowsString(devicePath);
         CoreAudioNative.Check(CoreAudioNative.Method<SetEndpointDelegate>(factory, PolicySetEndpoint)
             .Invoke(factory, processId, RenderFlow, role, device.Handle));
     }

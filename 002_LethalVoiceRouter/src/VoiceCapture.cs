@@ -130,12 +130,12 @@ public sealed class VoiceCaptureFilter : MonoBehaviour
                 gain *= Mathf.Pow(10, diagetic / 20);
         }
         float configuredVolume = PlaybackVolume?.Invoke(playback) ?? 0;
-        float[]? transientVoices = SoundManager.Instance == null ? null : SoundManager.Instance.playerVoiceVolumes;
+        float[]? playerVoiceVolumes = SoundManager.Instance == null ? null : SoundManager.Instance.playerVoiceVolumes;
         // A per-player voice volume at or below -70 is treated as silenced.
-        bool transientVoiceVetoed = transientVoices != null && playerIndex >= 0
-            && playerIndex < transientVoices.Length && transientVoices[playerIndex] <= -70f;
+        bool playerVoiceSilenced = playerVoiceVolumes != null && playerIndex >= 0
+            && playerIndex < playerVoiceVolumes.Length && playerVoiceVolumes[playerIndex] <= -70f;
         bool playbackAudible = !source.mute && source.volume > 0
-            && listener != null && listener.isActiveAndEnabled && !transientVoiceVetoed
+            && listener != null && listener.isActiveAndEnabled && !playerVoiceSilenced
             && (round == null || playerIndex >= 0)
             && (source.ignoreListenerVolume || AudioListener.volume > 0) && (source.ignoreListenerPause || !AudioListener.pause)
             && InputAudible && source.isActiveAndEnabled && playback.isActiveAndEnabled

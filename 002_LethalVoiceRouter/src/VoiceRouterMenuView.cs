@@ -229,8 +229,8 @@ sealed class VoiceRouterMenuView : IDisposable
         Frame(settingsRect, SectionFrame);
         Text(settingsRect, "Heading", "CLEAR VOICE SETTINGS", 14, 8, 328, 28, 18, Heading, TextAlignmentOptions.MidlineLeft);
         clearVoiceCheck = Toggle(settingsRect, "ClearVoiceEnabled", "Enable Clear Voice", 44, out clearVoiceToggleState, () => runtime.ClearVoice.Enabled.Value = !runtime.ClearVoice.Enabled.Value);
-        var endpointNotice = Text(settingsRect, "RestartNotice", "Enable / disable changes require a game restart.", 15, 78, 326, 42, 14, Muted);
-        endpointNotice.enableWordWrapping = true;
+        var restartNotice = Text(settingsRect, "RestartNotice", "Enable / disable changes require a game restart.", 15, 78, 326, 42, 14, Muted);
+        restartNotice.enableWordWrapping = true;
         Text(settingsRect, "BitrateLabel", "Target bitrate:", 15, 132, 200, 24, 15, Color.white);
         bitrateValue = Text(settingsRect, "BitrateValue", "", 213, 132, 128, 24, 15, Orange, TextAlignmentOptions.MidlineRight);
         bitrateSlider = Slider(settingsRect, "BitrateKbps", 15, 170, 326, 6, 300, true, value => runtime.ClearVoice.BitrateKbps.Value = Mathf.RoundToInt(value));
@@ -446,14 +446,14 @@ sealed class VoiceRouterMenuView : IDisposable
             var image = Fill(row, Color.white);
             // Only the default row is narrowed to 136 wide, to make room for the current default
             // device name shown beside it at x 180.
-            var deviceClickArea = choice.Id == "default";
-            var label = (deviceClickArea || choice.Id == "game") ? T(labels.GetLabel(choice.Id))
+            var defaultRow = choice.Id == "default";
+            var label = (defaultRow || choice.Id == "game") ? T(labels.GetLabel(choice.Id))
                 : runtime.Devices.All(device => device.Id != choice.Id) ? T("Disconnected device") : DeviceLabel(labels.GetLabel(choice.Id), F($"Output device {index}"));
-            var text = Text(row, "DeviceName", label, 40, 1, deviceClickArea ? 136 : 285, 29, 14, Color.white, TextAlignmentOptions.MidlineLeft, false);
+            var text = Text(row, "DeviceName", label, 40, 1, defaultRow ? 136 : 285, 29, 14, Color.white, TextAlignmentOptions.MidlineLeft, false);
             text.enableAutoSizing = true;
             text.fontSizeMin = 10;
             text.fontSizeMax = 14;
-            if (deviceClickArea && defaultOutput != null)
+            if (defaultRow && defaultOutput != null)
             {
                 var current = Text(row, "CurrentDefaultOutput", "· " + DeviceLabel(defaultOutput.Name, T("Current device")), 180, 1, 144, 29, 10, Muted, TextAlignmentOptions.MidlineLeft);
                 current.enableAutoSizing = true;
@@ -630,7 +630,7 @@ sealed class VoiceRouterMenuView : IDisposable
         // With neither sprite found the image is hidden, so no blank white box is drawn.
         image.enabled = image.sprite != null;
         var mark = image.transform.Find("FallbackMark");
-        // Line 539 names the mark "FallbackMark", and every box made by Check has it.
+        // Check names the mark "FallbackMark", and every box it makes has it.
         if (mark != null) mark.gameObject.SetActive(value && checkedSprite == null);
     }
 
@@ -655,8 +655,8 @@ sealed class VoiceRouterMenuView : IDisposable
             {
                 // The ticks span width - 18, matching the handle area's 9-pixel inset on each
                 // side, so a tick lines up with the handle at each whole value.
-                var x2 = 9 + (width - 18) * index / ticks;
-                Fill(Rect(row, "Tick_" + index, x2 - 0.5f, 15, 1, 3), Muted, false);
+                var tickX = 9 + (width - 18) * index / ticks;
+                Fill(Rect(row, "Tick_" + index, tickX - 0.5f, 15, 1, 3), Muted, false);
             }
         }
         var handleArea = Rect(Rect(row, "HandleArea", 9, 0, width - 18, 21), "Handle", 0, 0, 18, 18);

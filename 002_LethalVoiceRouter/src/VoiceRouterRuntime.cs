@@ -249,22 +249,22 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
     {
         try
         {
-            var busDevices = new List<string>();
+            var discoveredDevices = new List<string>();
             var comms = microphoneComms;
             if (comms == null)
                 comms = FindObjectOfType<DissonanceComms>();
             if (comms != null)
             {
                 microphoneComms = comms;
-                comms.GetMicrophoneDevices(busDevices);
+                comms.GetMicrophoneDevices(discoveredDevices);
             }
 
             // When Dissonance reports no devices, or no comms object exists yet, the Unity device
             // list is used instead.
-            if (busDevices.Count == 0)
-                busDevices.AddRange(Microphone.devices);
+            if (discoveredDevices.Count == 0)
+                discoveredDevices.AddRange(Microphone.devices);
 
-            var normalized = busDevices
+            var normalized = discoveredDevices
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
@@ -452,9 +452,9 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
         if (menuPlayer != null) { menuPlayer.disableLookInput = savedLookInput; menuPlayer.disableMoveInput = savedMoveInput; }
         // If the game's quick menu is open underneath, the cursor stays free instead of returning
         // to the saved lock state.
-        bool shipPanelOpen = menuPlayer != null && menuPlayer.quickMenuManager != null && menuPlayer.quickMenuManager.isMenuOpen;
-        Cursor.lockState = shipPanelOpen ? CursorLockMode.None : savedCursorLock;
-        Cursor.visible = shipPanelOpen || savedCursorVisible;
+        bool quickMenuOpen = menuPlayer != null && menuPlayer.quickMenuManager != null && menuPlayer.quickMenuManager.isMenuOpen;
+        Cursor.lockState = quickMenuOpen ? CursorLockMode.None : savedCursorLock;
+        Cursor.visible = quickMenuOpen || savedCursorVisible;
         menuPlayer = null;
     }
 
