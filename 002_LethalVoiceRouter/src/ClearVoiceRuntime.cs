@@ -71,7 +71,7 @@ internal sealed class ClearVoiceRuntime : IDisposable
         {
             ClearVoicePatches.Prepare();
             ClearVoiceOpus.Verify();
-            runtime.harmony = new Harmony("io.lethalloopback.ClearVoice");
+            runtime.harmony = new Harmony(Plugin.PluginId + ".ClearVoice");
             ClearVoicePatches.Install(runtime.harmony);
             // Active is set only after every check and patch succeeds, so no patch changes
             // behaviour during a partly finished startup.

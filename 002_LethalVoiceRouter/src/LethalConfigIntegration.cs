@@ -131,7 +131,7 @@ internal sealed class LethalConfigIntegration
         var latency = config.Bind("Output", "LatencyMs", 40f);
         LethalConfigManager.AddConfigItem(new FloatStepSliderConfigItem(latency, new FloatStepSliderOptions
         {
-            Name = T("Output buffer (ms)"), Section = T("Output"), RequiresRestart = false, Min = 20f, Max = 200f, Step = 10f
+            Name = T("Output buffer (ms)"), Section = T("Output"), RequiresRestart = false, Min = OutputBufferRange.Minimum, Max = OutputBufferRange.Maximum, Step = OutputBufferRange.Step
         }));
         // Stored as whole milliseconds, from 20 to 500, unlike the float buffer setting above.
         var maximumQueueMilliseconds = config.Bind("Output", "MaximumQueueMs", 100);

@@ -544,19 +544,19 @@ sealed class VoiceRouterMenuView : IDisposable
         microphoneRows.Clear();
         // The game-setting id is a sentinel that is never added as a disconnected row, even when
         // it is absent from the device list.
-        var choices = new List<(string Id, string Label)> { ("__lvr_game_setting__", "Use game setting") };
+        var choices = new List<(string Id, string Label)> { (MicrophoneChoices.GameSettingId, MicrophoneChoices.GameSettingLabel) };
         foreach (var deviceName in runtime.MicrophoneDevices) choices.Add((deviceName, deviceName));
         var currentId = runtime.SelectedMicrophoneDeviceId;
         // Keeps a saved microphone that is no longer listed, matching the help text that
         // disconnected selections are kept.
-        if (currentId != "__lvr_game_setting__" && choices.All(choice => choice.Id != currentId))
+        if (currentId != MicrophoneChoices.GameSettingId && choices.All(choice => choice.Id != currentId))
             choices.Add((currentId, "Disconnected microphone"));
         for (var index = 0; index < choices.Count; index++)
         {
             var choice = choices[index];
             var row = Rect(microphoneContent, "Microphone_" + index, 0, index * 34, 649, 31);
             var image = Fill(row, Color.white);
-            var label = choice.Id == "__lvr_game_setting__" ? T(choice.Label) : runtime.MicrophoneDevices.All(name => name != choice.Id)
+            var label = choice.Id == MicrophoneChoices.GameSettingId ? T(choice.Label) : runtime.MicrophoneDevices.All(name => name != choice.Id)
                 ? T("Disconnected microphone") : DeviceLabel(choice.Label, F($"Input device {index}"));
             var text = Text(row, "DeviceName", label, 40, 1, 600, 29, 14, Color.white, TextAlignmentOptions.MidlineLeft, false);
             text.enableAutoSizing = true;

@@ -49,7 +49,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
     private float nextMicrophoneRefresh;
     private DeviceChoices deviceChoices = DeviceChoices.Create(Array.Empty<AudioDevice>(), "default", false);
     private DeviceChoices gameDeviceChoices = DeviceChoices.Create(Array.Empty<AudioDevice>(), "game", true);
-    private MicrophoneChoices microphoneChoices = MicrophoneChoices.Create(Array.Empty<string>(), "__lvr_game_setting__");
+    private MicrophoneChoices microphoneChoices = MicrophoneChoices.Create(Array.Empty<string>(), MicrophoneChoices.GameSettingId);
     /// <summary>
     /// The table is keyed weakly, so each DissonanceComms keeps its own original and applied
     /// microphone names, and an entry goes away once that comms object is collected.
@@ -82,12 +82,12 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
         microphoneDevice = Config.Bind(
             "Input",
             "MicrophoneName",
-            "__lvr_game_setting__",
+            MicrophoneChoices.GameSettingId,
             "Follow the game's microphone setting by default. Select another input device to use it as your transmit microphone.");
         microphoneDeviceName = Config.Bind(
             "Input",
             "MicrophoneDeviceName",
-            "Use game setting",
+            MicrophoneChoices.GameSettingLabel,
             "Select the transmit microphone by name in LethalConfig. The selection is saved in Input.MicrophoneName.");
         // Legacy value: it is resolved once to a concrete endpoint id. If resolution fails, the id
         // becomes "default" and is saved that way.
@@ -119,7 +119,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
         AudioSettings.OnAudioConfigurationChanged += AudioConfigurationChanged;
         InputSystem.onAfterUpdate += ReadKeyboard;
         Application.quitting += Shutdown;
-        harmony = new("io.lethalloopback");
+        harmony = new(Plugin.PluginId);
         harmony.PatchAll(typeof(Plugin).Assembly);
         // Voice playbacks that existed before the patches were applied are attached by hand, since
         // they missed the patched creation path.
@@ -127,7 +127,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
         RefreshDeviceChoices();
         RefreshMicrophoneDevices();
         lethalConfig = LethalConfigIntegration.TryRegister(Config, deviceChoices, gameDeviceChoices, microphoneChoices, () => ToggleMenu(), () => RequestDeviceRefresh(), Logger);
-        Logger.LogInfo($"Lethal Voice Router 0.5.2 ready. Press {menuKey.Value} to open settings.");
+        Logger.LogInfo($"Lethal Voice Router {Plugin.Version} ready. Press {menuKey.Value} to open settings.");
     }
     private void RoutingChanged(object? sender, EventArgs args) { if (Router != null) { Router.Enabled = splitEnabled.Value; RestartOutput(); RefreshDeviceChoices(); } }
     private void VolumeChanged(object? sender, EventArgs args) { if (Router != null) Router.Volume = voiceVolume.Value; }
@@ -280,7 +280,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
             {
                 comms?.ResetMicrophoneCapture();
             }
-            else if (microphoneDevicesInitialized && selectedId != "__lvr_game_setting__" && wasAvailable != isAvailable)
+            else if (microphoneDevicesInitialized && selectedId != MicrophoneChoices.GameSettingId && wasAvailable != isAvailable)
             {
                 comms?.ResetMicrophoneCapture();
             }
@@ -330,7 +330,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
             _ => new MicrophoneSelectionState(comms.MicrophoneName));
 
         var selected = SelectedMicrophoneDeviceId;
-        if (selected == "__lvr_game_setting__")
+        if (selected == MicrophoneChoices.GameSettingId)
         {
             // The original is restored only when the comms microphone still holds the name this
             // class applied. If the game or the player has changed it since, that newer choice is
@@ -390,7 +390,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
         {
             // With the game setting selected, the preview follows whatever microphone the comms
             // object uses. An empty name gives null.
-            if (SelectedMicrophoneDeviceId != "__lvr_game_setting__")
+            if (SelectedMicrophoneDeviceId != MicrophoneChoices.GameSettingId)
                 return SelectedMicrophoneDeviceId;
 
             var gameSelected = microphoneComms?.MicrophoneName;
@@ -464,7 +464,7 @@ public sealed class VoiceRouterRuntime : MonoBehaviour
     internal string SelectedMicrophoneDeviceId
     {
         // A blank microphone setting is read as following the game's setting.
-        get => string.IsNullOrWhiteSpace(microphoneDevice.Value) ? "__lvr_game_setting__" : microphoneDevice.Value;
+        get => string.IsNullOrWhiteSpace(microphoneDevice.Value) ? MicrophoneChoices.GameSettingId : microphoneDevice.Value;
         set => microphoneDevice.Value = value;
     }
     internal string ActiveMicrophoneDeviceName => microphoneLevelMeter.Device;
