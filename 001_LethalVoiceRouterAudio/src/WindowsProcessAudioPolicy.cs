@@ -30,17 +30,15 @@ public sealed class WindowsProcessAudioPolicy : IProcessAudioPolicy, IDisposable
         try
         {
             using var name = new WindowsString("Windows.Media.Internal.AudioPolicyConfig");
-            IntPtr roName = name.Handle;
             // The factory is asked for one interface id first; on E_NOINTERFACE it retries with
             // the second.
             Guid iid = new Guid("ab3d4648-e242-459f-b02f-541c70306324");
-            int hr = RoGetActivationFactory(roName, in iid, out factory);
+            int hr = RoGetActivationFactory(name.Handle, in iid, out factory);
             if (hr == NoInterface)
             {
                 CoreAudioNative.Release(ref factory);
-                roName = name.Handle;
                 iid = new Guid("2a59116d-6c4f-45e0-a74f-707e3fef9258");
-                hr = RoGetActivationFactory(roName, in iid, out factory);
+                hr = RoGetActivationFactory(name.Handle, in iid, out factory);
             }
             CoreAudioNative.Check(hr);
         }

@@ -290,7 +290,7 @@ internal static class ClearVoicePatches
         var replacements = 0;
         foreach (var instruction in instructions)
         {
-            if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float && (float)instruction.operand == 10000f)
+            if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is 10000f)
             {
                 instruction.opcode = OpCodes.Ldarg_0;
                 instruction.operand = null;

@@ -68,18 +68,15 @@ internal sealed class LethalConfigIntegration
         string T(string english) => localization.Text(english);
         LethalConfigManager.SetModDescription(T("Select game and voice outputs and your transmit microphone. Configure mono voice quality and FEC with Clear Voice. Enabling or disabling Clear Voice requires a game restart."));
         var clearVoice = ClearVoiceRuntime.Instance;
-        var enabled = clearVoice.Enabled;
-        LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(enabled, new BoolCheckBoxOptions
+        LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(clearVoice.Enabled, new BoolCheckBoxOptions
         {
             Name = T("Enable Clear Voice"), Section = T("Clear Voice"), RequiresRestart = true
         }));
-        var bitrate = clearVoice.BitrateKbps;
-        LethalConfigManager.AddConfigItem(new IntSliderConfigItem(bitrate, new IntSliderOptions
+        LethalConfigManager.AddConfigItem(new IntSliderConfigItem(clearVoice.BitrateKbps, new IntSliderOptions
         {
             Name = T("Target bitrate (kbps)"), Section = T("Clear Voice"), RequiresRestart = false, Min = 6, Max = 300
         }));
-        var fec = clearVoice.FecEnabled;
-        LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(fec, new BoolCheckBoxOptions
+        LethalConfigManager.AddConfigItem(new BoolCheckBoxConfigItem(clearVoice.FecEnabled, new BoolCheckBoxOptions
         {
             Name = T("Send / receive FEC"), Section = T("Clear Voice"), RequiresRestart = false
         }));
